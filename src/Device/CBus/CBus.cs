@@ -84,7 +84,7 @@ namespace SOLNOTEC.Device.CBus
 		/// <param name="group">C-Bus group address 0-255.</param>
 		/// <param name="type">Device model (cDimmer or cRelay).</param>
 		/// <returns>The bus's result.</returns>
-		public string setGroup(int group, string type) { onConsole?.Invoke(string.Format("CBusLight {0} setGroup({1},{2})", ID, group, type)); return _bus.assignGroup(this, group, type); }
+		public string setGroup(int group, string type) { onConsole?.Invoke(string.Format("CBusLight {0} setGroup({1},{2})", ID, group, type)); return _bus.setLightType(this, group, type); }
 
 		internal void place(int b, bool e) { onConsole?.Invoke(string.Format("CBusLight {0} place({1},{2})", ID, b, (e ? cRelay : cDimmer))); storeGroup(b); storeRelay(e); Model = (e ? cRelay : cDimmer); }
 		/// <summary>
@@ -92,6 +92,7 @@ namespace SOLNOTEC.Device.CBus
 		/// </summary>
 		internal void unplace() { onConsole?.Invoke(string.Format("CBusLight {0} unplace() Group={1}", ID, Group)); storeGroup(-1); }
 
+		internal void syncGroup() { onConsole?.Invoke(string.Format("CBusLight {0} syncGroup() Group={1}", ID, Group)); CBusLight o = _bus.Lights.FirstOrDefault(l => l != this && l.Group == Group && l.isPlaced); if (o != null) updateLevel(o.Level); }
 		internal bool updateAvailable(bool b) { onConsole?.Invoke(string.Format("CBusLight {0} updateAvailable({1})", ID, b)); bool d = (b != isAvailable); isAvailable = b; return d; }
 		internal bool updateLevel(int b) { onConsole?.Invoke(string.Format("CBusLight {0} updateLevel({1})", ID, b)); int e = Math.Max(0, Math.Min(255, b)); if (isRelay) e = (e > 0 ? 255 : 0); bool d = (e > 0); bool c = ((d != isOn) || (e != Level)); storeLevel(e); if (d) _lastOnLevel = e; I = (e / 255.0); isOn = d; return c; }
 
@@ -118,7 +119,7 @@ namespace SOLNOTEC.Device.CBus
 			if (isRelay) _bus.send(level > 0 ? CBusPacket.on(_bus.Application, Group) : CBusPacket.off(_bus.Application, Group));
 			else _bus.send(CBusPacket.ramp(_bus.Application, Group, level, TT));
 			// The cache is updated only while the device is marked available.
-			if (isAvailable) _bus.cacheLevel(Group, level);
+			if (isAvailable) _bus.OnGroupLevel(Group, level);
 		}
 	}
 

@@ -168,19 +168,19 @@ namespace SOLNOTEC.Device.CBus {
 						l.onConsole = onConsole;
 						l.onException = onException;
 						if (!l.isListed) {
-							l.devUsed(true);
+							l.setListed(true);
 							// A listed light that shares its group with another real light takes
 							// that group's state.
-							if (_lights.Values.Any(b => b.ID != l.ID && b.Group == l.Group && !b.isNone))
+							if (_lights.Values.Any(b => b.ID != l.ID && b.Group == l.Group && b.isPlaced))
 								l.syncGroup();
 							newLights.Add(l);
 						}
 					}
 					// Lights beyond the configured count stay in the dictionary but are marked
 					// unused and unlinked.
-					foreach (CBusLight l in _lights.Values.Where(s => s.ID > lights)) {
-						l.devUsed(false);
-						l.updateLinked(false);
+					foreach (CBusLight l in _lights.Values.Where(s => s.Number > lights)) {
+						l.setListed(false);
+						l.updateAvailable(false);
 						refreshLights.Add(l);
 					}
 				}
@@ -232,7 +232,7 @@ namespace SOLNOTEC.Device.CBus {
 				CBusLight o = _lights.Values.FirstOrDefault(l => l.ID != sender.ID && l.Group == group);
 				if (o != null)
 					return $"Group ${group:X2} is already assigned to {o.Name}";
-				sender.setLightType(group, t == "None");
+				sender.place(group, t == "None");
 			}
 			levelsWereUpdated(sender);
 			return string.Empty;
@@ -242,7 +242,7 @@ namespace SOLNOTEC.Device.CBus {
 			onConsole?.Invoke($"CPLLCCBus.levelsWereUpdated({l.ID}), _isOnline={_isOnline}");
 			if (!_isOnline || !l.isPlaced)
 				return;
-			if (l.updateLinked(true)) // placed in network
+			if (l.updateAvailable(true)) // placed in network
 				onUpdate?.Invoke(l);
 			readLevel(l.Group); // actual state
 		}
@@ -282,7 +282,7 @@ namespace SOLNOTEC.Device.CBus {
 				return;
 			_isOnline = true;
 			foreach (CBusLight l in Lights.Where(l => l.isPlaced))
-				if (l.updateLinked(true)) // placed in network
+				if (l.updateAvailable(true)) // placed in network
 					onUpdate?.Invoke(l);
 		}
 
@@ -321,7 +321,7 @@ namespace SOLNOTEC.Device.CBus {
 			if (!_isDisposed)
 				_confirmReceived.Set();
 			foreach (CBusLight l in Lights)
-				if (l.updateLinked(false)) // placed in network
+				if (l.updateAvailable(false)) // placed in network
 					onUpdate?.Invoke(l);
 		}
 
@@ -592,10 +592,10 @@ namespace SOLNOTEC.Device.CBus {
 			onConsole?.Invoke("CPLLCCBus.OnGroupLevel(" + group + "," + level + ")");
 			if (group < 0 || group > 255)
 				return;
-			foreach (CBusLight l in Lights.Where(l => l.ID <= lightsMax && l.Group == group)) {
+			foreach (CBusLight l in Lights.Where(l => l.Number <= lightsMax && l.Group == group)) {
 				// Computed separately so updateLevel always runs and a link-only change still
 				// raises onUpdate.
-				bool l2 = _isOnline && l.updateLinked(true); // in network
+				bool l2 = _isOnline && l.updateAvailable(true); // in network
 				if (l.updateLevel(level) || l2)
 					onUpdate?.Invoke(l);
 			}
