@@ -232,7 +232,7 @@ namespace SOLNOTEC.Device.CBus {
 				CBusLight o = _lights.Values.FirstOrDefault(l => l.ID != sender.ID && l.Group == group);
 				if (o != null)
 					return $"Group ${group:X2} is already assigned to {o.Name}";
-				sender.place(group, t == "None");
+				sender.place(group, t == "Relay");
 			}
 			levelsWereUpdated(sender);
 			return string.Empty;
@@ -250,7 +250,7 @@ namespace SOLNOTEC.Device.CBus {
 		void OnConnected() {
 			onConsole?.Invoke(@"CPLLCCBus.OnConnected()");
 			// Everything from the previous connection is dropped, and the tag counter restarts at
-			// 'a'.
+			// 'h'.
 			_collectHex.Clear();
 			_packets.Clear();
 			_sends.Clear();
@@ -351,7 +351,7 @@ namespace SOLNOTEC.Device.CBus {
 		void OnSendsDequeued(string command) {
 			onConsole?.Invoke("CPLLCCBus.OnSendsDequeued " + command);
 			try {
-				if (command.StartsWith("@@")
+				if (command.StartsWith(@"\05FF")
 					&& command.Length >= 15
 				) {
 					// For a level request, characters 13-14 are read as the hex block number.
@@ -368,7 +368,7 @@ namespace SOLNOTEC.Device.CBus {
 						return;
 					// Cycles through 20 letters so each attempt carries a different confirmation
 					// tag, and a late reply to an earlier attempt does not match the current one.
-					char confirmChar = "abcdefghijklmnopqrst"[_confirmCount];
+					char confirmChar = CBusPacket.cConfirmations[_confirmCount];
 					_confirmCount = (_confirmCount + 1) % 20;
 					_sendConfirmPrefix = confirmChar;
 					// Cleared and reset before transmitting, so a confirmation left over from the
