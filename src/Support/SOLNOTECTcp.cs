@@ -128,7 +128,8 @@ namespace SOLNOTEC.Support {
 		}
 
 		void Connection(TcpClient c, int link, bool first) {
-			onConsole?.Invoke("SOLNOTECTcp.Connection() " + c.Client.RemoteEndPoint);
+			Socket s = c.Client;
+			onConsole?.Invoke("SOLNOTECTcp.Connection() " + s.RemoteEndPoint);
 			var buffer = new byte[1024];
 			int rx = Environment.TickCount, beat = rx;
 			try {
@@ -136,8 +137,8 @@ namespace SOLNOTEC.Support {
 				if (!first)
 					onReconnected?.Invoke();
 				while (isCurrent(link)) {
-					if (c.Client.Poll(200000, SelectMode.SelectRead)) {
-						int n = c.Client.Receive(buffer);
+					if (s.Poll(200000, SelectMode.SelectRead)) {
+						int n = s.Receive(buffer);
 						if (n == 0)
 							break;
 						rx = Environment.TickCount;
