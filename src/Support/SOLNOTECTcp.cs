@@ -28,7 +28,7 @@ namespace SOLNOTEC.Support {
 
 		readonly object _access = new object();
 
-		volatile TcpClient _client;
+		volatile Socket _socket;
 
 		volatile bool _isLinked;
 
@@ -42,7 +42,7 @@ namespace SOLNOTEC.Support {
 
 		public bool isConnected {
 			get {
-				return _client != null;
+				return _socket != null;
 			}
 		}
 
@@ -65,14 +65,14 @@ namespace SOLNOTEC.Support {
 
 		public void UnLink() {
 			onConsole?.Invoke("SOLNOTECTcp.UnLink()");
-			TcpClient c;
+			Socket s;
 			lock (_access) {
 				_link++;
 				_isLinked = false;
-				c = _client;
-				_client = null;
+				s = _socket;
+				_socket = null;
 			}
-			c?.Dispose();
+			s?.Dispose();
 		}
 
 		public void Dispose() {
@@ -82,13 +82,13 @@ namespace SOLNOTEC.Support {
 
 		public void TxAppend(string text, string ending) {
 			onConsole?.Invoke("SOLNOTECTcp.TxAppend " + text);
-			TcpClient c = _client;
-			if (c == null)
+			Socket s = _socket;
+			if (s == null)
 				return;
 			byte[] data = Encoding.ASCII.GetBytes(text + ending);
 			try {
-				lock (c)
-					c.Client.Send(data);
+				lock (s)
+					s.Send(data);
 			} catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) {
 				onConsole?.Invoke("SOLNOTECTcp.TxAppend failed: " + ex.Message);
 			}
@@ -120,7 +120,7 @@ namespace SOLNOTEC.Support {
 						c.Dispose();
 						return;
 					}
-					_client = c;
+					_socket = c.Client;
 				}
 				Connection(c, link, first);
 				first = false;
@@ -129,10 +129,10 @@ namespace SOLNOTEC.Support {
 
 		void Connection(TcpClient c, int link, bool first) {
 			Socket s = c.Client;
-			onConsole?.Invoke("SOLNOTECTcp.Connection() " + s.RemoteEndPoint);
 			var buffer = new byte[1024];
 			int rx = Environment.TickCount, beat = rx;
 			try {
+				onConsole?.Invoke("SOLNOTECTcp.Connection() " + s.RemoteEndPoint);
 				onConnected?.Invoke();
 				if (!first)
 					onReconnected?.Invoke();
@@ -165,8 +165,8 @@ namespace SOLNOTEC.Support {
 				onException?.Invoke("SOLNOTECTcp.Connection()", ex);
 			}
 			lock (_access) {
-				if (_client == c)
-					_client = null;
+				if (_socket == s)
+					_socket = null;
 			}
 			c.Dispose();
 			if (isCurrent(link))
