@@ -71,6 +71,7 @@ namespace CBusInterface {
 					new Thread(() => serve(c)) { IsBackground = true }.Start();
 				}
 			} catch (SocketException) {
+			} catch (InvalidOperationException) {
 			}
 		}
 
@@ -87,6 +88,7 @@ namespace CBusInterface {
 					}
 				}
 			} catch (IOException) {
+			} catch (InvalidOperationException) {
 			}
 			lock (_clients)
 				_clients.Remove(c);
