@@ -9,10 +9,8 @@ using Xunit;
 public class CBusTests {
 	const int application = 0x38;
 
-	static CPLLCCBus online(Server server, int lights, ConcurrentQueue<string> events) {
+	static CPLLCCBus online(Server server, int lights) {
 		var bus = new CPLLCCBus();
-		bus.onAdd = l => events.Enqueue("add " + ((CBusLight)l).ID);
-		bus.onUpdate = l => events.Enqueue("update " + ((CBusLight)l).ID);
 		Assert.True(bus.Link("127.0.0.1", server.Port, application, lights));
 		Assert.True(SpinWait.SpinUntil(() => bus.isConnected, 5000));
 		return bus;
@@ -59,7 +57,7 @@ public class CBusTests {
 	public void PlacingReadsTheGroupAndRefusesBadOrHeldGroups() {
 		using var server = new Server(0);
 		otherUnit(server, CBusPacket.on(application, 2));
-		using var bus = online(server, 3, new ConcurrentQueue<string>());
+		using var bus = online(server, 3);
 		CBusLight dimmer = bus.Lights[0], relay = bus.Lights[1];
 		Assert.Equal(string.Empty, dimmer.setGroup(1, CBusLight.cDimmer));
 		Assert.Equal(string.Empty, relay.setGroup(2, CBusLight.cRelay));
@@ -75,7 +73,7 @@ public class CBusTests {
 	[Fact]
 	public void ControlSwitchesRelaysAndRampsDimmersThenReadsAStoppedRaiseBack() {
 		using var server = new Server(0);
-		using var bus = online(server, 2, new ConcurrentQueue<string>());
+		using var bus = online(server, 2);
 		CBusLight dimmer = bus.Lights[0], relay = bus.Lights[1];
 		dimmer.setGroup(1, CBusLight.cDimmer);
 		relay.setGroup(2, CBusLight.cRelay);
@@ -101,15 +99,14 @@ public class CBusTests {
 	[Fact]
 	public void AnotherUnitsCommandsUpdateTheLights() {
 		using var server = new Server(0);
+		using var bus = online(server, 1);
 		var events = new ConcurrentQueue<string>();
-		using var bus = online(server, 1, events);
+		bus.onUpdate = l => events.Enqueue(((CBusLight)l).ID + " at " + ((CBusLight)l).Level);
 		CBusLight light = bus.Lights[0];
 		light.setGroup(5, CBusLight.cDimmer);
 		Assert.True(SpinWait.SpinUntil(() => light.isAvailable, 5000));
-		events.Clear();
 		otherUnit(server, CBusPacket.ramp(application, 5, 64, 4000));
-		Assert.True(SpinWait.SpinUntil(() => light.Level == 64, 5000));
-		Assert.Contains("update 001", events);
+		Assert.True(SpinWait.SpinUntil(() => events.Contains("001 at 64"), 5000));
 		otherUnit(server, CBusPacket.off(application, 5));
 		Assert.True(SpinWait.SpinUntil(() => !light.isOn, 5000));
 	}
@@ -133,7 +130,7 @@ public class CBusTests {
 	[Fact]
 	public void DisposeDropsTheLinkForGood() {
 		using var server = new Server(0);
-		var bus = online(server, 1, new ConcurrentQueue<string>());
+		var bus = online(server, 1);
 		bus.Dispose();
 		Assert.True(SpinWait.SpinUntil(() => server.clients == 0, 5000));
 		Thread.Sleep(SOLNOTEC.Support.SOLNOTECTcp.reconnectMs * 2);
@@ -144,8 +141,7 @@ public class CBusTests {
 	[Fact]
 	public void ComesBackOnlineAfterTheInterfaceDropsIt() {
 		using var server = new Server(0);
-		var events = new ConcurrentQueue<string>();
-		using var bus = online(server, 1, events);
+		using var bus = online(server, 1);
 		CBusLight light = bus.Lights[0];
 		light.setGroup(1, CBusLight.cDimmer);
 		Assert.True(SpinWait.SpinUntil(() => light.isAvailable, 5000));
