@@ -109,6 +109,12 @@ public class CBusTests {
 		Assert.True(SpinWait.SpinUntil(() => events.Contains("001 at 64"), 5000));
 		otherUnit(server, CBusPacket.off(application, 5));
 		Assert.True(SpinWait.SpinUntil(() => !light.isOn, 5000));
+		server.powerUp();
+		Thread.Sleep(500);
+		light.setIntUp();
+		Thread.Sleep(500);
+		server.powerUp();
+		Assert.True(SpinWait.SpinUntil(() => light.Level > 0, 5000));
 	}
 
 	[Fact]

@@ -1,7 +1,7 @@
 // Stand-in for a C-Bus network interface (a device), written from the protocol as CPLLCCBus reads
 // it: it listens on 127.0.0.1, confirms tagged lines, keeps a level 0-255 for each group with its
 // ramps, answers level requests with extended status lines and passes each command on to the other
-// clients, as from another unit on the bus.
+// clients, as from another unit on the bus; powerUp sends the '+' of an interface that restarts.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -55,6 +55,12 @@ namespace CBusInterface {
 			lock (_clients)
 				foreach (TcpClient c in _clients)
 					c.Client.Shutdown(SocketShutdown.Both);
+		}
+
+		public void powerUp() {
+			lock (_clients)
+				foreach (TcpClient c in _clients)
+					send(c, "+");
 		}
 
 		public void Dispose() {

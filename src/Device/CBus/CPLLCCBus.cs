@@ -293,7 +293,7 @@ namespace SOLNOTEC.Device.CBus {
 			foreach (int g in
 				Lights.Where(l => l.isPlaced).Select(l => l.Group).Distinct().OrderBy(g => g)
 			)
-				readBlock(g);
+				readBlock(g & 0xE0);
 		}
 
 		public void readLevel(int group) {
