@@ -36,7 +36,7 @@ namespace SOLNOTEC.Device.CBus
 		/// Index is zero based, and ID pads to three digits, so 7 gives "007"; the device starts
 		/// unavailable.
 		/// </summary>
-		internal CBusLight(CPLLCCBus b, int e) { _bus = b; Number = e; Index = (e - 1); ID = string.Format("{0:000}", e); Name = string.Format("CBus {0:000}", e); Manufacturer = "CBus"; Model = cDimmer; isDimmable = true; IScale.deviceMin = 0; IScale.deviceMax = 255; TTunitMs = 1000; isAvailable = false; isInitialized = true; }
+		internal CBusLight(CPLLCCBus bus, int number) { _bus = bus; Number = number; Index = (number - 1); ID = string.Format("{0:000}", number); Name = string.Format("CBus {0:000}", number); Manufacturer = "CBus"; Model = cDimmer; isDimmable = true; IScale.deviceMin = 0; IScale.deviceMax = 255; TTunitMs = 1000; isAvailable = false; isInitialized = true; }
 		/// <summary>
 		/// Device models.
 		/// </summary>
@@ -46,12 +46,12 @@ namespace SOLNOTEC.Device.CBus
 		/// Current C-Bus group address or -1.
 		/// </summary>
 		public int Group { get { return _group; } }
-		void storeGroup(int b) { _group = b; }
+		void storeGroup(int group) { _group = group; }
 		/// <summary>
 		/// True for a relay (non-dimmable) group.
 		/// </summary>
 		public bool isRelay { get { return _isRelay; } }
-		void storeRelay(bool b) { _isRelay = b; }
+		void storeRelay(bool relay) { _isRelay = relay; }
 		/// <summary>
 		/// True when the group address is set and the device is listed.
 		/// </summary>
@@ -63,12 +63,12 @@ namespace SOLNOTEC.Device.CBus
 		/// <summary>
 		/// Unlisting keeps Group but makes isPlaced false, so writes are dropped.
 		/// </summary>
-		internal void setListed(bool b) { _isListed = b; }
+		internal void setListed(bool listed) { _isListed = listed; }
 		/// <summary>
 		/// Last known group level (0-255).
 		/// </summary>
 		public int Level { get { return _level; } }
-		void storeLevel(int b) { _level = b; }
+		void storeLevel(int level) { _level = level; }
 
 		/// <summary>
 		/// Human readable device description.
@@ -86,24 +86,24 @@ namespace SOLNOTEC.Device.CBus
 		/// <returns>The bus's result.</returns>
 		public string setGroup(int group, string type) { onConsole?.Invoke(string.Format("CBusLight {0} setGroup({1},{2})", ID, group, type)); return _bus.setLightType(this, group, type); }
 
-		internal void place(int b, bool e) { onConsole?.Invoke(string.Format("CBusLight {0} place({1},{2})", ID, b, (e ? cRelay : cDimmer))); storeGroup(b); storeRelay(e); Model = (e ? cRelay : cDimmer); }
+		internal void place(int group, bool relay) { onConsole?.Invoke(string.Format("CBusLight {0} place({1},{2})", ID, group, (relay ? cRelay : cDimmer))); storeGroup(group); storeRelay(relay); Model = (relay ? cRelay : cDimmer); }
 		/// <summary>
 		/// Only the group address is cleared; the relay flag and Model stay.
 		/// </summary>
 		internal void unplace() { onConsole?.Invoke(string.Format("CBusLight {0} unplace() Group={1}", ID, Group)); storeGroup(-1); }
 
 		internal void syncGroup() { onConsole?.Invoke(string.Format("CBusLight {0} syncGroup() Group={1}", ID, Group)); CBusLight o = _bus.Lights.FirstOrDefault(l => l != this && l.Group == Group && l.isPlaced); if (o != null) updateLevel(o.Level); }
-		internal bool updateAvailable(bool b) { onConsole?.Invoke(string.Format("CBusLight {0} updateAvailable({1})", ID, b)); bool d = (b != isAvailable); isAvailable = b; return d; }
-		internal bool updateLevel(int b) { onConsole?.Invoke(string.Format("CBusLight {0} updateLevel({1})", ID, b)); int e = Math.Max(0, Math.Min(255, b)); if (isRelay) e = (e > 0 ? 255 : 0); bool d = (e > 0); bool c = ((d != isOn) || (e != Level)); storeLevel(e); if (d) _lastOnLevel = e; I = (e / 255.0); isOn = d; return c; }
+		internal bool updateAvailable(bool available) { onConsole?.Invoke(string.Format("CBusLight {0} updateAvailable({1})", ID, available)); bool changed = (available != isAvailable); isAvailable = available; return changed; }
+		internal bool updateLevel(int level) { onConsole?.Invoke(string.Format("CBusLight {0} updateLevel({1})", ID, level)); int newLevel = Math.Max(0, Math.Min(255, level)); if (isRelay) newLevel = (newLevel > 0 ? 255 : 0); bool on = (newLevel > 0); bool changed = ((on != isOn) || (newLevel != Level)); storeLevel(newLevel); if (on) _lastOnLevel = newLevel; I = (newLevel / 255.0); isOn = on; return changed; }
 
 		public override void setOn() { onConsole?.Invoke(string.Format("CBusLight {0} setOn() level={1}", ID, _lastOnLevel)); writeLevel(isRelay ? 255 : _lastOnLevel); }
 		public override void setOff() { onConsole?.Invoke("CBusLight setOff() " + ID); writeLevel(0); }
 		/// <summary>
 		/// Math.Round rounds halves to even, so I=0.5 gives 127.5 and then 128.
 		/// </summary>
-		public override void setI() { onConsole?.Invoke(string.Format("CBusLight {0} setI() I={1}", ID, I)); int e = (int)Math.Round(Math.Max(0, Math.Min(1, I)) * 255.0); if (isRelay) e = (e > 0 ? 255 : 0); writeLevel(e); }
-		public override void setIntUp() { onConsole?.Invoke("CBusLight setIntUp() " + ID); if (isRelay) writeLevel(255); else if (isPlaced) _bus.send(CBusPacket.ramp(_bus.Application, Group, 255, 8000)); }
-		public override void setIntDown() { onConsole?.Invoke("CBusLight setIntDown() " + ID); if (isRelay) writeLevel(0); else if (isPlaced) _bus.send(CBusPacket.ramp(_bus.Application, Group, 0, 8000)); }
+		public override void setI() { onConsole?.Invoke(string.Format("CBusLight {0} setI() I={1}", ID, I)); int level = (int)Math.Round(Math.Max(0, Math.Min(1, I)) * 255.0); if (isRelay) level = (level > 0 ? 255 : 0); writeLevel(level); }
+		public override void setIntUp() { onConsole?.Invoke("CBusLight setIntUp() " + ID); if (isRelay) writeLevel(255); else if (isPlaced) _bus.send(CBusPacket.ramp(_bus.Application, Group, 255, CPLLCCBus.cRaiseMs)); }
+		public override void setIntDown() { onConsole?.Invoke("CBusLight setIntDown() " + ID); if (isRelay) writeLevel(0); else if (isPlaced) _bus.send(CBusPacket.ramp(_bus.Application, Group, 0, CPLLCCBus.cRaiseMs)); }
 		/// <summary>
 		/// A stopped ramp leaves the level unknown here, so it is read back from the bus.
 		/// </summary>
