@@ -159,8 +159,8 @@ namespace SOLNOTEC.Device.CBus
 		/// Standard ramp durations in seconds. The index sits in bits 3-6 of a ramp code, so 8000
 		/// ms picks 8 s, index 2, code 0x12; the largest index 15 gives 0x7A, still below 0x80.
 		/// </summary>
-		static readonly int[] codes = { 0, 4, 8, 12, 20, 30, 40, 60, 90, 120, 180, 300, 420, 600, 900, 1020 };
-		static readonly int[] pairs = { 0xA, 0x9, 0x6, 0x5 };
+		static readonly int[] rampDurations = { 0, 4, 8, 12, 20, 30, 40, 60, 90, 120, 180, 300, 420, 600, 900, 1020 };
+		static readonly int[] levelNibbles = { 0xA, 0x9, 0x6, 0x5 };
 
 		/// <summary>Checksum: two's complement of the sum of the packet bytes; bytes + checksum sum to 0 mod 256.</summary>
 		public static byte checksum(IList<byte> bytes, int count = -1)
@@ -207,9 +207,9 @@ namespace SOLNOTEC.Device.CBus
 		public static string ramp(int application, int group, int level, long ms) { byte l = (byte)Math.Max(0, Math.Min(255, level)); return command(cPM, (byte)application, 0x00, rampCode(ms), (byte)group, l); }
 
 		/// <summary>Ramp code (cRampInstant | index) for the nearest standard ramp duration to 'ms' milliseconds.</summary>
-		public static byte rampCode(long ms) { double s = Math.Max(0, ms) / 1000.0; int k = 0; for (int i = 1; i < codes.Length; i++) if (Math.Abs(codes[i] - s) < Math.Abs(codes[k] - s)) k = i; return (byte)(cRampInstant | (k << 3)); }
+		public static byte rampCode(long ms) { double s = Math.Max(0, ms) / 1000.0; int k = 0; for (int i = 1; i < rampDurations.Length; i++) if (Math.Abs(rampDurations[i] - s) < Math.Abs(rampDurations[k] - s)) k = i; return (byte)(cRampInstant | (k << 3)); }
 		/// <summary>Standard ramp duration in seconds for a ramp code, or -1 for a non standard code.</summary>
-		public static int rampSeconds(byte code) { return ((code & 0x07) != cRampInstant || code >= 0x80 ? -1 : codes[code >> 3]); }
+		public static int rampSeconds(byte code) { return ((code & 0x07) != cRampInstant || code >= 0x80 ? -1 : rampDurations[code >> 3]); }
 		/// <summary>Number of argument bytes claimed by a code (low five bits for codes from 0x80, else low three bits).</summary>
 		public static int arguments(byte code) { if (code >= 0x80) return (code & 0x1F); return (code & 0x07); }
 
@@ -223,10 +223,10 @@ namespace SOLNOTEC.Device.CBus
 			// (0xAA,0xAA).
 			if (first == 0 && second == 0) return -1;
 			int[] p = { first & 0xF, first >> 4, second & 0xF, second >> 4 }; int l = 0;
-			// Each nibble is looked up in pairs, and its index supplies two bits, with the low
+			// Each nibble is looked up in levelNibbles, and its index supplies two bits, with the low
 			// nibble of first as the lowest bits. So 0xAA,0xAA gives 0 and 0x55,0x55 gives 255,
 			// and any other nibble makes the whole level -1.
-			for (int i = 0; i < 4; i++) { int k = Array.IndexOf(pairs, p[i]); if (k < 0) return -1; l |= (k << (i * 2)); }
+			for (int i = 0; i < 4; i++) { int k = Array.IndexOf(levelNibbles, p[i]); if (k < 0) return -1; l |= (k << (i * 2)); }
 			return l;
 		}
 	}
