@@ -222,8 +222,8 @@ namespace SOLNOTEC.Device.CBus {
 
 		internal string setLightType(CBusLight sender, int group, string type) {
 			onConsole?.Invoke($"CPLLCCBus.setLightType({sender.ID},{group},{type})");
-			if (group < 0 || group > 255)
-				return $"Group must be 0-{255:X2}";
+			if (group < 0 || group > groupMax)
+				return $"Group must be 0-{groupMax:X2}";
 			string t = CBusLight.types.FirstOrDefault(i => i == type);
 			if (t == null)
 				return "Type must be one of: " + string.Join(" | ", CBusLight.types);
@@ -232,7 +232,7 @@ namespace SOLNOTEC.Device.CBus {
 				CBusLight o = _lights.Values.FirstOrDefault(l => l.ID != sender.ID && l.Group == group);
 				if (o != null)
 					return $"Group ${group:X2} is already assigned to {o.Name}";
-				sender.place(group, t == "Relay");
+				sender.place(group, t == CBusLight.cRelay);
 			}
 			levelsWereUpdated(sender);
 			return string.Empty;
@@ -298,7 +298,7 @@ namespace SOLNOTEC.Device.CBus {
 
 		public void readLevel(int group) {
 			onConsole?.Invoke($"CPLLCCBus.readLevel({group})");
-			if (_isLinked && group >= 0 && group <= 255)
+			if (_isLinked && group >= 0 && group <= groupMax)
 				readBlock(group & 0xE0);
 		}
 
@@ -369,7 +369,7 @@ namespace SOLNOTEC.Device.CBus {
 					// Cycles through 20 letters so each attempt carries a different confirmation
 					// tag, and a late reply to an earlier attempt does not match the current one.
 					char confirmChar = CBusPacket.cConfirmations[_confirmCount];
-					_confirmCount = (_confirmCount + 1) % 20;
+					_confirmCount = (_confirmCount + 1) % CBusPacket.cConfirmations.Length;
 					_sendConfirmPrefix = confirmChar;
 					// Cleared and reset before transmitting, so a confirmation left over from the
 					// previous command cannot satisfy this wait.
@@ -528,11 +528,11 @@ namespace SOLNOTEC.Device.CBus {
 					break;
 				if (a >= 1) {
 					byte g = data[p + 1];
-					if (c == 0x79 /* lights on */)
+					if (c == CBusPacket.cOn)
 						OnGroupLevel(g, 0xff);
-					else if (c == 0x01 /* lights off */)
+					else if (c == CBusPacket.cOff)
 						OnGroupLevel(g, 0);
-					else if (c == 0x09 /* light status request */)
+					else if (c == CBusPacket.cTerminate)
 						readLevel(g);
 					else if (CBusPacket.rampSeconds(c) >= 0 && a >= 2)
 						OnGroupLevel(g, data[p + 2]);
@@ -590,7 +590,7 @@ namespace SOLNOTEC.Device.CBus {
 		/// <param name="level">Level</param>
 		internal void OnGroupLevel(int group, int level) {
 			onConsole?.Invoke("CPLLCCBus.OnGroupLevel(" + group + "," + level + ")");
-			if (group < 0 || group > 255)
+			if (group < 0 || group > groupMax)
 				return;
 			foreach (CBusLight l in Lights.Where(l => l.Number <= lightsMax && l.Group == group)) {
 				// Computed separately so updateLevel always runs and a link-only change still
