@@ -28,7 +28,7 @@ namespace SOLNOTEC.Device.CBus {
 
 		readonly ManualResetEvent _confirmReceived = new ManualResetEvent(false);
 
-		readonly Dictionary<int, CBusLight> _lights = new Dictionary<int, CBusLight>(); // ID * lights
+		readonly Dictionary<int, CBusLight> _lights = new Dictionary<int, CBusLight>(); // Number -> light
 
 		readonly HashSet<int> _levelStatesSent = new HashSet<int>(); // block
 
@@ -303,7 +303,7 @@ namespace SOLNOTEC.Device.CBus {
 		}
 
 		void readBlock(int block) {
-			onConsole?.Invoke($"CPLLCCBus.readLevel(0x{block:X2})");
+			onConsole?.Invoke($"CPLLCCBus.readBlock(0x{block:X2})");
 			lock (_levelStatesSent) {
 				// At most one request per block is queued. The entry is cleared when the request
 				// is dequeued for sending.
@@ -574,7 +574,7 @@ namespace SOLNOTEC.Device.CBus {
 							for (int k = 0; start + k / 4 < end; k++) {
 								var state = data[start + k / 4] >> ((k % 4) * 2) & 3;
 								if (state == 1)
-									Group255(block + k);
+									OnGroupOn(block + k);
 								else if (state == 2)
 									OnGroupLevel(block + k, 0);
 							}
@@ -595,16 +595,16 @@ namespace SOLNOTEC.Device.CBus {
 			foreach (CBusLight l in Lights.Where(l => l.Number <= lightsMax && l.Group == group)) {
 				// Computed separately so updateLevel always runs and a link-only change still
 				// raises onUpdate.
-				bool l2 = _isOnline && l.updateAvailable(true); // in network
-				if (l.updateLevel(level) || l2)
+				bool becameAvailable = _isOnline && l.updateAvailable(true); // in network
+				if (l.updateLevel(level) || becameAvailable)
 					onUpdate?.Invoke(l);
 			}
 		}
 
-		void Group255(int block) {
-			onConsole?.Invoke("CPLLCCBus.Group255(" + block + ")");
-			if (Lights.Any(l => l.Group == block))
-				OnGroupLevel(block, 255);
+		void OnGroupOn(int group) {
+			onConsole?.Invoke("CPLLCCBus.OnGroupOn(" + group + ")");
+			if (Lights.Any(l => l.Group == group))
+				OnGroupLevel(group, 255);
 		}
 
 		void OnException(string name, Exception ex) {
