@@ -559,7 +559,7 @@ namespace SOLNOTEC.Device.CBus {
 				int start = pos + o;
 				if (unit == Application) {
 					switch (trailer) {
-						case 7: // status byte is 2-bits / group
+						case 7: // levels, two bytes per group
 							// Two bytes per group; a negative level is skipped.
 							for (int k = 0; start + k * 2 + 1 < end; k++) {
 								int t = CBusPacket.level(data[start + k * 2], data[start + k * 2 + 1]);
@@ -567,7 +567,7 @@ namespace SOLNOTEC.Device.CBus {
 									OnGroupLevel(block + k, t);
 							}
 							break;
-						case 0: // status byte is 1-bit / group
+						case 0: // on/off states, two bits per group
 							// Four groups per byte, 2 bits each, low bits first. For example k = 5
 							// reads byte start + 1 shifted by 2. State 1 is on and 2 is off; other
 							// states are ignored.
