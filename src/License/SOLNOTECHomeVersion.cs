@@ -40,9 +40,9 @@ namespace SOLNOTEC.License {
 			try {
 				string response = string.Empty;
 
-				bool sentit = CrestronConsole.SendControlSystemCommand("PROGCOMMENTS", ref response);
-				Match m = checkVersion(response);
-				onConsole?.Invoke($"SOLNOTECHomeVersion.checkVersion() sent={sentit}, success={m.Success}");
+				bool sent = CrestronConsole.SendControlSystemCommand("PROGCOMMENTS", ref response);
+				Match m = matchVersion(response);
+				onConsole?.Invoke($"SOLNOTECHomeVersion.checkVersion() sent={sent}, success={m.Success}");
 				if (!m.Success)
 					return;
 				_major = int.Parse(m.Groups[2].Value);
@@ -53,8 +53,8 @@ namespace SOLNOTEC.License {
 			}
 		}
 
-		static Match checkVersion(string response) {
-			onConsole?.Invoke($"SOLNOTECHomeVersion.checkVersion(f)");
+		static Match matchVersion(string response) {
+			onConsole?.Invoke("SOLNOTECHomeVersion.matchVersion()");
 			// V2.008.0024
 			var m = Match.Empty;
 			// Markers are tried in order, and the first match wins.
