@@ -92,16 +92,16 @@ namespace SOLNOTEC.License {
 		void CheckIfAlsoOn() {
 			if (_disposed)
 				return;
-			bool o = false;
+			bool on = false;
 			try {
-				o = alsoOn?.Invoke() ?? false;
+				on = alsoOn?.Invoke() ?? false;
 			} catch (Exception ex) {
 				onException?.Invoke("CheckIfAlsoOn()", ex);
 			}
 			// Only a change of the alsoOn result triggers a recheck.
-			if (o == _alsoOn)
+			if (on == _alsoOn)
 				return;
-			_alsoOn = o;
+			_alsoOn = on;
 			OnDBGSwitchWasDetected();
 		}
 
